@@ -36,6 +36,15 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
 
         public static void Unregister()
         {
+            if (FClassesRoot)
+            {
+                UnregConnAsm(Registry.ClassesRoot);
+                return;
+            }
+            using (RegistryKey classesKey = Registry.CurrentUser.CreateSubKey("Software").CreateSubKey("Classes"))
+            {
+                UnregConnAsm(classesKey);
+            }
         }
 
         private static void UnregConnAsm(RegistryKey aClassesKey)

@@ -8,8 +8,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Globalization;
 using Quest.Tuning.Common;
-using Quest.Tuning.Common.Business;
-using Quest.Tuning.Common.Business.RegistryAssembly;
 using Quest.Tuning.Common.Business.DebugLog;
 using Quest.Tuning.Preferences;
 using Quest.Tuning.SQLSvr.ConnLib;
@@ -597,10 +595,7 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
                     // A missing attribute reads as an empty string and is treated as success.
                     if (GetXmlAttribute(aDocument, i, CA_SUCCESS).ToUpper() == AV_FALSE)
                     {
-                        // This reads the first AuthMode node in the whole reply through the "//"
-                        // search, not the node of connection i. Every failed entry therefore gets
-                        // the same mode.
-                        aProfile[i].AuthMode = (SQLSvrAuthMode)Enum.Parse(typeof(SQLSvrAuthMode), GetXmlNodeValue(aDocument, CA_AUTHMODE));
+                        aProfile[i].AuthMode = (SQLSvrAuthMode)Enum.Parse(typeof(SQLSvrAuthMode), GetXmlNodeValue(TempChildList[i], CA_AUTHMODE));
                         if (GetXmlAttribute(aDocument, i, CA_SAVEPIN).ToUpper() == AV_TRUE)
                             aProfile[i].SavePin = true;
                         else
@@ -1640,8 +1635,7 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
 
         public static void AssignWindowHandle()
         {
-            // This uses the pool directly, so some earlier command must have created it first, or
-            // this throws NullReferenceException.
+            InitializeCOMReference();
             FConnectionPool.MainHandle = MainHandle;
         }
 

@@ -1,0 +1,10 @@
+namespace Quest.Tuning.Common
+{
+    public class TBaseCommon
+    {
+        public enum ProductModule
+        {
+            ConnectionManager = 0
+        }
+    }
+}
