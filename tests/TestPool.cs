@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
@@ -72,26 +73,37 @@ namespace ConnectionPoolWrapper.Tests
         }
 
         /// <summary>
-        /// Answers each modal dialog that opens, in turn, with the next action; gives the answered
-        /// forms' texts.
+        /// Answers each modal dialog that opens, in turn, with the next action, and lists the
+        /// answered dialogs' titles.
         /// </summary>
-        public static System.Collections.Generic.List<string> Answer(params Action<Form>[] aActions)
+        public sealed class TAnswerer : IDisposable
         {
-            System.Collections.Generic.List<string> tmpAnswered = new System.Collections.Generic.List<string>();
-            Timer tmpTimer = new Timer();
-            tmpTimer.Interval = 100;
-            tmpTimer.Tick += (s, e) =>
+            public readonly List<string> Answered = new List<string>();
+            private readonly Timer FTimer = new Timer();
+
+            public TAnswerer(Action<Form>[] aActions)
             {
-                Form tmpDialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Visible);
-                if (tmpDialog == null)
-                    return;
-                tmpAnswered.Add(tmpDialog.Text);
-                aActions[tmpAnswered.Count - 1](tmpDialog);
-                if (tmpAnswered.Count == aActions.Length)
-                    tmpTimer.Stop();
-            };
-            tmpTimer.Start();
-            return tmpAnswered;
+                FTimer.Interval = 100;
+                FTimer.Tick += (s, e) =>
+                {
+                    Form tmpDialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Visible);
+                    if (tmpDialog == null || Answered.Count >= aActions.Length)
+                        return;
+                    Answered.Add(tmpDialog.Text);
+                    aActions[Answered.Count - 1](tmpDialog);
+                };
+                FTimer.Start();
+            }
+
+            public void Dispose()
+            {
+                FTimer.Dispose();
+            }
+        }
+
+        public static TAnswerer Answer(params Action<Form>[] aActions)
+        {
+            return new TAnswerer(aActions);
         }
 
         public static Action<Form> Click(string aButton)

@@ -64,7 +64,7 @@ namespace DevExpress.XtraEditors
     public class LabelControl : Label
     {
         public readonly AppearanceObject Appearance = new AppearanceObject();
-        public new LabelAutoSizeMode AutoSizeMode = LabelAutoSizeMode.Default;
+        public LabelAutoSizeMode AutoSizeMode = LabelAutoSizeMode.Default;
 
         protected override void OnCreateControl()
         {
