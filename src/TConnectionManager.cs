@@ -1704,6 +1704,7 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
 
             ConnectionProfile connectionProfile = new ConnectionProfile();
             connectionProfile.ServerName = aRow[DTCN_HOST].ToString();
+            connectionProfile.ConnectToDatabase = aRow[CA_CONNECTTODATABASE].ToString();
             connectionProfile.LoginName = aRow[DTCN_LOGIN_NAME].ToString();
             connectionProfile.Pin = aRow[DTCN_PIN].ToString();
             connectionProfile.AuthMode = StringToSQLSvrAuthMode(aRow[DTCN_AUTHMODE].ToString());

@@ -96,7 +96,7 @@ namespace ConnectionPoolWrapper.Tests
         [Fact]
         public void SavePasswordChanged_SavesPasswordAndStampsChange()
         {
-            string tmpProfileString = TestPool.Add("SRV1", "sa", "secret", false);
+            string tmpProfileString = TestPool.Add("SRV1", "sa", "secret", false, "Sales");
             Assert.DoesNotContain("secret", File.ReadAllText(Path.Combine(FHome, "Profiles.xml")));
             DateTime tmpBefore = DateTime.Now;
             DataTable tmpTable = new DataTable();
