@@ -31,7 +31,7 @@ namespace ConnPoolLib
         private const string PROFILE_PREFIX = "ConnectionProfile_";
 
         private static List<TProfile> FProfiles = null;
-        private static readonly Dictionary<string, TProfile> FConnected = new Dictionary<string, TProfile>(StringComparer.OrdinalIgnoreCase);
+        private static readonly Dictionary<string, TProfile> FConnected = new Dictionary<string, TProfile>(StringComparer.InvariantCultureIgnoreCase);
         private static readonly Dictionary<string, string> FParams = new Dictionary<string, string>();
         private static int FMainHandle = 0;
 
@@ -61,10 +61,9 @@ namespace ConnPoolLib
             }
         }
 
-        public static int SetMainHandle(int aHandle)
+        public static void SetMainHandle(int aHandle)
         {
             FMainHandle = aHandle;
-            return FMainHandle;
         }
 
         private static string Answer(XmlElement aCommand)
@@ -136,7 +135,7 @@ namespace ConnPoolLib
                         return null;
                     case "RemoveConnection":
                         string tmpProfileString = ReadProfile(FirstConnection(aCommand)).ProfileString;
-                        Profiles().RemoveAll(p => String.Equals(p.ProfileString, tmpProfileString, StringComparison.OrdinalIgnoreCase));
+                        Profiles().RemoveAll(p => TConnectionManager.IsSameConnectionProfile(p.ProfileString, tmpProfileString));
                         FConnected.Remove(tmpProfileString);
                         SaveProfiles();
                         return null;
@@ -155,7 +154,7 @@ namespace ConnPoolLib
         private static void AnswerConnect(string aCommand, TProfile aRequest, XmlWriter aWriter)
         {
             TProfile tmpKnown = Find(aRequest.ProfileString);
-            TProfile tmpProfile = aCommand == "CheckConnection" ? Resolve(aRequest.ProfileString) : aRequest.Clone();
+            TProfile tmpProfile = aCommand == "CheckConnection" ? tmpKnown ?? Parse(aRequest.ProfileString) : aRequest.Clone();
             // A password left empty is taken from the saved or connected profile.
             if (Decrypt(aRequest.Password) != "")
                 tmpProfile.Password = aRequest.Password;
@@ -181,8 +180,8 @@ namespace ConnPoolLib
                 SQLSvrAuthMode tmpMode = (SQLSvrAuthMode)Enum.Parse(typeof(SQLSvrAuthMode), tmpProfile.AuthMode);
                 tmpProfile.ProfileString = TConnectionManager.BuildConnectProfileString(tmpProfile.Server, tmpProfile.Database, tmpProfile.User, tmpMode);
                 tmpProfile.LastConnectionTime = DateTime.Now.ToString("d/MM/yyyy H:mm:ss", CultureInfo.InvariantCulture);
-                Profiles().RemoveAll(p => String.Equals(p.ProfileString, aRequest.ProfileString, StringComparison.OrdinalIgnoreCase)
-                    || String.Equals(p.ProfileString, tmpProfile.ProfileString, StringComparison.OrdinalIgnoreCase));
+                Profiles().RemoveAll(p => TConnectionManager.IsSameConnectionProfile(p.ProfileString, aRequest.ProfileString)
+                    || TConnectionManager.IsSameConnectionProfile(p.ProfileString, tmpProfile.ProfileString));
                 TProfile tmpSaved = tmpProfile.Clone();
                 // A profile that does not save its password is kept without it.
                 if (!tmpSaved.Save)
@@ -350,7 +349,7 @@ namespace ConnPoolLib
             TProfile tmpProfile;
             if (FConnected.TryGetValue(aProfileString, out tmpProfile))
                 return tmpProfile.Clone();
-            tmpProfile = Profiles().Find(p => String.Equals(p.ProfileString, aProfileString, StringComparison.OrdinalIgnoreCase));
+            tmpProfile = Profiles().Find(p => TConnectionManager.IsSameConnectionProfile(p.ProfileString, aProfileString));
             return tmpProfile == null ? null : tmpProfile.Clone();
         }
 
