@@ -76,6 +76,13 @@ namespace DevExpress.XtraEditors
             AutoSize = AutoSizeMode == LabelAutoSizeMode.Default || AutoSizeMode == LabelAutoSizeMode.Horizontal;
             base.OnCreateControl();
         }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            // Draws the text in the label's bounds whatever its height, as mono's Label draws none
+            // when the font's line is taller than the label.
+            TextRenderer.DrawText(e.Graphics, Text, Font, ClientRectangle, ForeColor, TextFormatFlags.NoPadding);
+        }
     }
 
     public class RepositoryItemPictureEdit : ISupportInitialize
