@@ -41,7 +41,7 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
                 UnregConnAsm(Registry.ClassesRoot);
                 return;
             }
-            using (RegistryKey classesKey = Registry.CurrentUser.CreateSubKey("Software").CreateSubKey("Classes"))
+            using (RegistryKey classesKey = Registry.CurrentUser.CreateSubKey(@"Software\Classes"))
             {
                 UnregConnAsm(classesKey);
             }
@@ -106,19 +106,25 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
                 {
                     using (RegistryKey clsid = classesKey.CreateSubKey("CLSID"))
                     {
-                        if (clsid.OpenSubKey(guid) == null)
-                            return false;
+                        using (RegistryKey guidKey = clsid.OpenSubKey(guid))
+                        {
+                            if (guidKey == null)
+                                return false;
+                        }
                     }
                 }
             }
             else
             {
-                using (RegistryKey classesKey = Registry.CurrentUser.CreateSubKey("Software").CreateSubKey("Classes"))
+                using (RegistryKey classesKey = Registry.CurrentUser.CreateSubKey(@"Software\Classes"))
                 {
                     using (RegistryKey clsid = classesKey.CreateSubKey("CLSID"))
                     {
-                        if (clsid.OpenSubKey(guid) == null)
-                            return false;
+                        using (RegistryKey guidKey = clsid.OpenSubKey(guid))
+                        {
+                            if (guidKey == null)
+                                return false;
+                        }
                     }
                 }
             }
@@ -144,7 +150,7 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
                     }
                 }
 
-                using (RegistryKey classesKey = Registry.CurrentUser.CreateSubKey("Software").CreateSubKey("Classes"))
+                using (RegistryKey classesKey = Registry.CurrentUser.CreateSubKey(@"Software\Classes"))
                 {
                     RegConnAsm(classesKey);
                 }

@@ -763,6 +763,7 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
                 }
                 catch (Exception Ex)
                 {
+                    tmpConn.Dispose();
                     ConnException tmpE = new ConnException(Ex.Message);
                     throw tmpE;
                 }
@@ -1350,21 +1351,23 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
                 {
                     string[] _arrConnectionProfile = new string[1];
                     _arrConnectionProfile[0] = aProfileString;
-                    frmCheckProfiles CheckConnProfile = new frmCheckProfiles();
-                    if (CheckConnProfile.CheckProfileStringList(_arrConnectionProfile) == DONE)
+                    using (frmCheckProfiles CheckConnProfile = new frmCheckProfiles())
                     {
-                        try
+                        if (CheckConnProfile.CheckProfileStringList(_arrConnectionProfile) == DONE)
                         {
-                            tmpConn = CreateSqlConnection(aProfileString, aInitialCatalog);
+                            try
+                            {
+                                tmpConn = CreateSqlConnection(aProfileString, aInitialCatalog);
+                            }
+                            catch (ConnException tEx)
+                            { throw tEx; }
                         }
-                        catch (ConnException tEx)
-                        { throw tEx; }
-                    }
-                    else
-                    {
-                        ConnException tmpE = new ConnException("Cancelled checking connection profile");
-                        tmpE.CancelledCheckProfile = true;
-                        throw tmpE;
+                        else
+                        {
+                            ConnException tmpE = new ConnException("Cancelled checking connection profile");
+                            tmpE.CancelledCheckProfile = true;
+                            throw tmpE;
+                        }
                     }
                 }
                 else
@@ -1792,10 +1795,10 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
             int[] len;
             string winName;
  
-            // The buffer is 20 bytes and the name is read as ASCII.
-            name = new byte[20];
+            // The buffer holds the longest Windows user name (256) and its terminator; the name is read as ASCII.
+            name = new byte[257];
             len = new int[1];
-            len[0] = 20;
+            len[0] = 257;
             GetUserName(name, len);
  
             enc = System.Text.Encoding.ASCII;
