@@ -1798,7 +1798,7 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
             // The buffer holds the longest Windows user name (256) and its terminator; the name is read as ASCII.
             name = new byte[257];
             len = new int[1];
-            len[0] = 257;
+            len[0] = name.Length;
             GetUserName(name, len);
  
             enc = System.Text.Encoding.ASCII;
