@@ -54,10 +54,10 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
         private const string CA_NAME = "Name";
         private const string CA_TYPE = "Type";
         private const string CA_USER = "User";
-        private const string CA_PIN = "Password";
+        private const string CA_PASSWORD = "Password";
         private const string CA_SERVER = "Server";
         private const string CA_AUTHMODE = "AuthMode";
-        private const string CA_SAVEPIN = "Save";
+        private const string CA_SAVEPASSWORD = "Save";
         private const string CA_PROFILESTRING = "Profile";
         private const string CA_DATABASE = "DataBase";
         private const string CA_CURRENTUSER = "CurrentUser";
@@ -243,13 +243,13 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
         {
             aWriter.WriteStartElement(TConnectionManager.CO_CONNECTION);
             aWriter.WriteAttributeString(TConnectionManager.CA_AUTHMODE, aProfile.AuthMode.ToString());
-            aWriter.WriteAttributeString(TConnectionManager.CA_SAVEPIN, aProfile.SavePin.ToString());
+            aWriter.WriteAttributeString(TConnectionManager.CA_SAVEPASSWORD, aProfile.SavePin.ToString());
 
             aWriter.WriteStartElement(TConnectionManager.CA_USER);
             aWriter.WriteCData(TXMLOperator.HtmlEncode(aProfile.LoginName));
             aWriter.WriteEndElement();
 
-            aWriter.WriteStartElement(TConnectionManager.CA_PIN);
+            aWriter.WriteStartElement(TConnectionManager.CA_PASSWORD);
             // The password is encrypted for the current Windows user before it goes into the XML.
             // It is then HTML-encoded and wrapped in CDATA, like every other value.
             // RetrieveConnectionProfile and RequestLoginInfo reverse this with Encryption(...,
@@ -441,7 +441,7 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
                     // missing or different value makes Enum.Parse throw and stops the table
                     // rebuild partway.
                     aProfile.AuthMode = (SQLSvrAuthMode)Enum.Parse(typeof(SQLSvrAuthMode), GetXmlNodeValue(TempChildList[i], CA_AUTHMODE));
-                    if (GetXmlAttribute(aDocument, i, CA_SAVEPIN).ToUpper() == AV_TRUE)
+                    if (GetXmlAttribute(aDocument, i, CA_SAVEPASSWORD).ToUpper() == AV_TRUE)
                         aProfile.SavePin = true;
                     else
                         aProfile.SavePin = false;
@@ -596,7 +596,7 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
                     if (GetXmlAttribute(aDocument, i, CA_SUCCESS).ToUpper() == AV_FALSE)
                     {
                         aProfile[i].AuthMode = (SQLSvrAuthMode)Enum.Parse(typeof(SQLSvrAuthMode), GetXmlNodeValue(TempChildList[i], CA_AUTHMODE));
-                        if (GetXmlAttribute(aDocument, i, CA_SAVEPIN).ToUpper() == AV_TRUE)
+                        if (GetXmlAttribute(aDocument, i, CA_SAVEPASSWORD).ToUpper() == AV_TRUE)
                             aProfile[i].SavePin = true;
                         else
                             aProfile[i].SavePin = false;
@@ -1050,9 +1050,9 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
                 XmlNodeReader reader;
                 reader = new XmlNodeReader(TmpNode);
                 reader.MoveToContent();
-                // The SavePin attribute is required. If it is missing, GetAttribute returns null
+                // The Save attribute is required. If it is missing, GetAttribute returns null
                 // and ToUpper throws.
-                string tmpStr = reader.GetAttribute(CA_SAVEPIN).ToUpper();
+                string tmpStr = reader.GetAttribute(CA_SAVEPASSWORD).ToUpper();
                 tmpRetConnProfile.SavePin = (String.Compare(tmpStr, AV_TRUE, true) == 0);
 
                 XmlNode TmpNode1 = TmpNode.SelectSingleNode(CA_AUTHMODE);
@@ -1081,7 +1081,7 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
                     tmpRetConnProfile.LoginName = TXMLOperator.readNodeValue(reader);
                 }
 
-                TmpNode1 = TmpNode.SelectSingleNode(CA_PIN);
+                TmpNode1 = TmpNode.SelectSingleNode(CA_PASSWORD);
                 if (TmpNode1 != null)
                 {
                     reader = new XmlNodeReader(TmpNode1);
@@ -1130,7 +1130,7 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
                     // A password that cannot be decrypted, for example one saved under another
                     // Windows account, is caught here. The call then reports FAILED with a null
                     // Pin, but the remaining fields are still filled.
-                    aProfile.Pin = Encryption(GetConnectionNodeValue(tmpRetDoc, 0, CA_PIN), false);
+                    aProfile.Pin = Encryption(GetConnectionNodeValue(tmpRetDoc, 0, CA_PASSWORD), false);
                     tmpInt = DONE;
                 }
                 catch
