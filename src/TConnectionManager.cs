@@ -175,7 +175,7 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
             // owner form is set.
             if (OwnerForm != null)
             {
-                ShowConnStatusHandler tmp = new ShowConnStatusHandler(ShowConnStatusPrec);
+                ShowConnStatusHandler tmp = new ShowConnStatusHandler(ShowConnStatusProc);
                 OwnerForm.Invoke(tmp, new object[] { aServerName, aSingleConnect });
             }
         }
@@ -195,7 +195,7 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
         }
 
         private delegate void ShowConnStatusHandler(string aServerName, bool aSingleConnect);
-        private static void ShowConnStatusPrec(string aServerName, bool aSingleConnect)
+        private static void ShowConnStatusProc(string aServerName, bool aSingleConnect)
         {
             using (frmConnectStatus ConStat = new frmConnectStatus(aServerName, aSingleConnect))
             {
