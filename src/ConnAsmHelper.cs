@@ -155,9 +155,7 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
                     RegConnAsm(classesKey);
                 }
             }
-#pragma warning disable 168
             catch (Exception ex)
-#pragma warning restore 168
             {
                 throw new Exception("Failed to load the connection assembly." + "\n"
                     + ex.Message);

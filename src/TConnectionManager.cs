@@ -710,9 +710,7 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
         private static SqlConnection CreateSqlConnection(string aProfileString, string aInitialCatalog)
         {
             ConnectionProfile[] tmpProfile = new ConnectionProfile[1];
-            {
-                tmpProfile[0] = new ConnectionProfile();
-            }
+            tmpProfile[0] = new ConnectionProfile();
             tmpProfile[0].LoginName = String.Empty;
             tmpProfile[0].Pin = String.Empty;
             tmpProfile[0].ServerName = String.Empty;
@@ -738,7 +736,7 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
                 if (!String.IsNullOrEmpty(aInitialCatalog) && aInitialCatalog != tmpProfile[0].ConnectToDatabase
                     && tmpProfile[0].DBEdition == DBEditions.SQLAzure)
                 {
-                    builder.InitialCatalog = aInitialCatalog; ;
+                    builder.InitialCatalog = aInitialCatalog;
                 }
                 switch (tmpProfile[0].AuthMode)
                 {
