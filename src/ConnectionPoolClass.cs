@@ -56,8 +56,7 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
                 srcFileNumber = srcFileNumber.Remove(lastIndex);
 
             int iFileNumber;
-            System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.InvariantCulture;
-            if (int.TryParse(srcFileNumber, System.Globalization.NumberStyles.HexNumber, culture, out iFileNumber))
+            if (int.TryParse(srcFileNumber, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out iFileNumber))
             {
                 File.WriteAllText(srcFile, aXml);
                 // The request file is written before the call because the library reads it by

@@ -127,7 +127,6 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
         public static DBVersions GetDBVersion(string aDBVersionNumber,string aDBVersionString,string aDBEdition)
         {
             DBVersions result = DBVersions.None;
-            DBVersions defVersions = DBVersions.SQLServer2012RCO;
             // aDBVersionString must not be null here or IndexOf throws.
             if (aDBVersionString.IndexOf("Microsoft SQL Azure")>=0 || aDBEdition==DBEDITONSQLAZURE)
                 result = DBVersions.SQLAzure;
@@ -166,7 +165,7 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
                     if (vVersion.Major < 8)
                         result = DBVersions.BeforeSQLServer2000;
                     else
-                        result = defVersions;
+                        result = DBVersions.SQLServer2012RCO;
                 }
             }
             return result;

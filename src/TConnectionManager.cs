@@ -473,8 +473,7 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
 
         private static void BuildConnectString(ref ConnectionProfile aProfile)
         {
-            string TmpConnString = aProfile.ServerName + " (" + aProfile.LoginName + ")";
-            aProfile.LookupDisplay = TmpConnString;
+            aProfile.LookupDisplay = aProfile.ServerName + " (" + aProfile.LoginName + ")";
         }
 
         public static string BuildConnectProfileString(ConnectionProfile aProfile)
@@ -762,8 +761,7 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
                 catch (Exception Ex)
                 {
                     tmpConn.Dispose();
-                    ConnException tmpE = new ConnException(Ex.Message);
-                    throw tmpE;
+                    throw new ConnException(Ex.Message);
                 }
                 return tmpConn;
             }
@@ -1511,7 +1509,6 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
 
         public static bool CheckConnProfile(string aConnectionProfile, params string[] aConnectionProfiles)
         {
-            bool isSucessed = false;
             List<string> connectionProfiles = new List<string>();
             connectionProfiles.Add(aConnectionProfile);
             foreach (string item in aConnectionProfiles)
@@ -1519,8 +1516,7 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
                 connectionProfiles.Add(item);
             }
 
-            isSucessed = CheckConnProfile(connectionProfiles);
-            return isSucessed;
+            return CheckConnProfile(connectionProfiles);
         }
         #endregion
 
@@ -1788,7 +1784,6 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
 
         public static string GetCurrentWinUser()
         {
-            System.Text.Encoding enc;
             byte[] name;
             int[] len;
             string winName;
@@ -1799,8 +1794,7 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
             len[0] = name.Length;
             GetUserName(name, len);
  
-            enc = System.Text.Encoding.ASCII;
-            winName = enc.GetString(name);
+            winName = System.Text.Encoding.ASCII.GetString(name);
             //Remove all \0's
             winName = winName.Remove(winName.IndexOf("\0"), winName.Length - winName.IndexOf("\0"));
             return winName;
