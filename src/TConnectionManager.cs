@@ -254,8 +254,7 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
             // It is then HTML-encoded and wrapped in CDATA, like every other value.
             // RetrieveConnectionProfile and RequestLoginInfo reverse this with Encryption(...,
             // false).
-            string tmpStr = Encryption(aProfile.Pin,true);
-            aWriter.WriteCData(TXMLOperator.HtmlEncode(tmpStr));
+            aWriter.WriteCData(TXMLOperator.HtmlEncode(Encryption(aProfile.Pin,true)));
             aWriter.WriteEndElement();
 
             aWriter.WriteStartElement(TConnectionManager.CA_SERVER);
@@ -287,15 +286,13 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
 
         private static string GetXmlCommand(XmlDocument aDocument)
         {
-            string tmpStr = String.Empty;
             if (aDocument.DocumentElement.Attributes.GetNamedItem(CA_NAME) == null)
             {
                 // A reply without a Name attribute is raised with the whole reply as the message,
                 // which helps diagnose an unexpected pool answer.
                 throw new Exception(aDocument.InnerXml);
             }
-            tmpStr = aDocument.DocumentElement.Attributes[CA_NAME].Value;
-            return tmpStr;
+            return aDocument.DocumentElement.Attributes[CA_NAME].Value;
         }
 
         private static string GetXmlAttribute(XmlDocument aDocument, int aIndex, string aAttribute)
