@@ -403,8 +403,8 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
                 Privilege.Caption = TConnectionManager.DTCC_PRIVILEGE;
                 DataColumn LastConnectionTime = aDataTableGrid.Columns.Add(DTCN_LASTCONNECTIONTIME, typeof(DateTime));
                 LastConnectionTime.Caption = TConnectionManager.DTCC_LASTCONNECTIONTIME;
-                DataColumn pName = aDataTableGrid.Columns.Add(DTCN_PROFILE_STR, typeof(string));
-                pName.Caption = TConnectionManager.DTCN_PROFILE_STR;
+                DataColumn pProfileString = aDataTableGrid.Columns.Add(DTCN_PROFILE_STR, typeof(string));
+                pProfileString.Caption = TConnectionManager.DTCN_PROFILE_STR;
                 DataColumn pConnectToDatabase = aDataTableGrid.Columns.Add(TConnectionManager.CA_CONNECTTODATABASE, typeof(string));
                 pConnectToDatabase.Caption = TConnectionManager.CA_CONNECTTODATABASE;
             }
@@ -1344,9 +1344,9 @@ namespace Quest.Tuning.SQLSvr.ConnectionPoolWrapper
                 {
                     string[] _arrConnectionProfile = new string[1];
                     _arrConnectionProfile[0] = aProfileString;
-                    using (frmCheckProfiles CheckConnProfile = new frmCheckProfiles())
+                    using (frmCheckProfiles tmpCheckProfiles = new frmCheckProfiles())
                     {
-                        if (CheckConnProfile.CheckProfileStringList(_arrConnectionProfile) == DONE)
+                        if (tmpCheckProfiles.CheckProfileStringList(_arrConnectionProfile) == DONE)
                         {
                             try
                             {
